@@ -315,12 +315,12 @@ namespace aiehost
 			{
 				m_PendingUrl = url;
 				m_NavTimer.Stop();
+				m_NavTimer.Tag = NavigationType.URL;
 				m_NavTimer.Start();
 			}
 			else
 			{
 				m_NavTimer.Stop();
-				m_NavTimer.Tag = NavigationType.URL;
 				m_WebBrowser.Navigate(url);
 				m_PendingUrl = String.Empty;
 			}

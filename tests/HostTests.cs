@@ -105,5 +105,17 @@ namespace tests
 			Raise("OnNavigating", new WebBrowserNavigatingEventArgs(new Uri("ace:open?id=1"), ""));
 			Assert.Empty(Sent());
 		}
+
+		[Fact]
+		public void NavigateWhileBusyIsRetriedAfterWaitingScript()
+		{
+			Attach();
+			Timer retry = (Timer)typeof(aiehost.aiehost).GetField("m_NavTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m_Host);
+			Send(new iemessage { Command = iemessage.Op.EvalScript, StrParam = "refresh(1)" });
+			Send(new iemessage { Command = iemessage.Op.Navigate, StrParam = "http://localhost/next" });
+			Assert.Equal("URL", retry.Tag.ToString());
+			Send(new iemessage { Command = iemessage.Op.EvalScript, StrParam = "no call" });
+			Assert.Equal("URL", retry.Tag.ToString());
+		}
 	}
 }
