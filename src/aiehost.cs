@@ -133,7 +133,7 @@ namespace aiehost
 		private void WatchDog()
 		{
 			Thread jsNotificationThread = null;
-			decimal n = 0;
+			int n = 0;
 			while (true)
 			{
 				Process ownerProcess = null;
