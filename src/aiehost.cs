@@ -167,7 +167,7 @@ namespace aiehost
 					continue;
 				}
 
-				if (!Solvelin.AIEBrowser.Win32.IsWindow(m_ParentHwnd))
+				if (!Win32.IsWindow(m_ParentHwnd))
 				{
 					break;
 				}
@@ -226,7 +226,7 @@ namespace aiehost
 					// An empty result means the page has nothing to report, so nothing is sent.
 					if (ret.Length > 0)
 					{
-						iemessage m = iemessage.HTMLNotify(retval.ToString());
+						iemessage m = iemessage.HTMLNotify(ret);
 						SendMessageToParent(m);
 					}
 				}
@@ -419,12 +419,10 @@ namespace aiehost
 			switch (msg.Command)
 			{
 				case iemessage.Op.AttachParent:
-					IntPtr p = new IntPtr(msg.LongParam);
-					AttachParent(p, msg.IntParam);
+					AttachParent(new IntPtr(msg.LongParam), msg.IntParam);
 					break;
 				case iemessage.Op.AttachOwner:
-					int ownerPid = msg.IntParam;
-					AttachOwner(ownerPid);
+					AttachOwner(msg.IntParam);
 					break;
 				case iemessage.Op.Navigate:
 					NavigateTo(msg.StrParam);
@@ -466,8 +464,7 @@ namespace aiehost
 			ToolStripMenuItem ti = sender as ToolStripMenuItem;
 			if (ti == null)
 				return;
-			String name = ti.Name;
-			iemessage im = iemessage.MenuItemClicked(name);
+			iemessage im = iemessage.MenuItemClicked(ti.Name);
 			SendMessageToParent(im);
 		}
 		#endregion menustrip
