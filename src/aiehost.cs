@@ -158,6 +158,7 @@ namespace aiehost
 				{
 					break;
 				}
+				ownerProcess.Dispose();
 
 				// Until a parent window is attached, only the owner's liveness is checked and
 				// keep-alive is not enforced.
@@ -242,7 +243,8 @@ namespace aiehost
 			object retval = null;
 			try
 			{
-				retval = EvalScript("AocJSNotifications()");
+				// The poll goes past EvalScript, so it never stops or takes over the shared retry timer.
+				retval = IsScriptReady() ? InvokeScriptInternal("AocJSNotifications", String.Empty) : null;
 				// A null result is turned into an error marker so the poller counts it as a
 				// failure.
 				if (retval == null)

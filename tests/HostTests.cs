@@ -116,6 +116,13 @@ namespace tests
 			Assert.Equal("URL", retry.Tag.ToString());
 			Send(new iemessage { Command = iemessage.Op.EvalScript, StrParam = "no call" });
 			Assert.Equal("URL", retry.Tag.ToString());
+			// The watchdog's AocJSNotifications poll runs on this thread while it pumps messages.
+			for (int i = 0; i < 20; i++)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(50);
+			}
+			Assert.Equal("URL", retry.Tag.ToString());
 		}
 	}
 }
